@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using Windows.ApplicationModel.Background;
 using Windows.Storage;
-using Windows.Devices.Geolocation;
 using ToastHelper;
-using Windows.Devices.Sensors;
 using Windows.Devices.Enumeration;
 
 namespace SenseSettingsBackgroundTask
