@@ -14,7 +14,8 @@ namespace SenseAppTasks.Tests
     // Each test runs a task as the start does, in a new current directory holding the settings and the registry
     public sealed class TaskTests : IDisposable
     {
-        private const string PLUGIN = "registry/Software/OEM/Nokia/NokiaSvcHost/Plugins/G/S/";
+        private const string PLUGINS = "registry/Software/OEM/Nokia/NokiaSvcHost/Plugins/G/";
+        private const string S = "<Service Name='S' Group='G' Version='1.1.0.0' ShowUpdateToast='true'";
         private readonly string previousDirectory = Environment.CurrentDirectory;
         private readonly string directory = Directory.CreateTempSubdirectory().FullName;
 
@@ -52,9 +53,15 @@ namespace SenseAppTasks.Tests
             return output.ToString();
         }
 
-        private static string RunMarketplaceUpdateTask(string services)
+        // Installs service S of group G at 1.0.0.0 and service D of group G with no version, then runs the task over the file
+        private static string RunMarketplaceUpdateTask(string file)
         {
-            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Updates", "MarketplaceUpdates.xml"), "<MarketplaceUpdates>" + services + "</MarketplaceUpdates>");
+            Directory.CreateDirectory(PLUGINS + "S");
+            File.WriteAllText(PLUGINS + "S/Path", @"C:\Plugins\S.dll");
+            File.WriteAllText(PLUGINS + "S/Version", "1.0.0.0");
+            Directory.CreateDirectory(PLUGINS + "D");
+            File.WriteAllText(PLUGINS + "D/Path", @"C:\Plugins\D.dll");
+            File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "Updates", "MarketplaceUpdates.xml"), file);
             return Run(new MarketplaceUpdateTask());
         }
 
@@ -66,11 +73,7 @@ namespace SenseAppTasks.Tests
         [InlineData("<Service Name='S' Group='G' ShowUpdateToast='true'/>", false)]
         public void MarketplaceUpdateTaskShowsToastWhenAListedServiceIsNewer(string service, bool toast)
         {
-            Directory.CreateDirectory(PLUGIN);
-            File.WriteAllText(PLUGIN + "Path", @"C:\Plugins\S.dll");
-            File.WriteAllText(PLUGIN + "Version", "1.0.0.0");
-
-            string output = RunMarketplaceUpdateTask(service + "<Service Name='Absent' Group='G' Version='9.0.0.0' ShowUpdateToast='true'/>");
+            string output = RunMarketplaceUpdateTask("<MarketplaceUpdates>" + service + "<Service Name='Absent' Group='G' Version='9.0.0.0' ShowUpdateToast='true'/></MarketplaceUpdates>");
 
             Assert.Equal(toast ? "<toast launch=\"ToastLaunch=1\"><visual><binding template=\"ToastText02\"><text id=\"1\">" + ToastUtils.GetUpdateAvailableToastText() + "</text><text id=\"2\"></text></binding></visual></toast>" + Environment.NewLine : "", output);
         }
@@ -88,6 +91,56 @@ namespace SenseAppTasks.Tests
             Assert.Equal(false, Setting("Location"));
         }
 
+        // OS 10.0 and AK 5 where os is given; S is newer than the 1.0.0.0 installed, D has no version installed
+        [Theory]
+        [InlineData(S + " MinVersion='1.0.0.0' MaxVersion='1.0.0.0' MinOS='9.0' MaxOS='11.0' MinAK='5' MaxAK='5'/>", "10.0", true)]
+        [InlineData("<Service Name='S' Group='G' Version='1.1.0.0' ShowUpdateToast='false'/>", "10.0", false)]
+        [InlineData(S + " MinVersion='1.0.0.1'/>", "10.0", false)]
+        [InlineData(S + " MaxVersion='0.9.0.0'/>", "10.0", false)]
+        [InlineData(S + " MinOS='10.1'/>", "10.0", false)]
+        [InlineData(S + " MaxOS='9.0'/>", "10.0", false)]
+        [InlineData(S + " MinOS='9.0'/>", null, false)]
+        [InlineData(S + " MaxOS='11.0'/>", null, false)]
+        [InlineData(S + " MinAK='6'/>", "10.0", false)]
+        [InlineData(S + " MaxAK='4'/>", "10.0", false)]
+        [InlineData("<Service Name='D' Group='G' Version='1.0.0.0' ShowUpdateToast='true'/>", null, false)]
+        [InlineData("<Service Name='D' Group='G' Version='1.0.0.0' DefaultVersion='0.9.0.0' ShowUpdateToast='true'/>", null, true)]
+        public void MarketplaceUpdateTaskHoldsEachServiceToItsLimits(string service, string os, bool toast)
+        {
+            Environment.SetEnvironmentVariable("OS_VERSION", os);
+            Environment.SetEnvironmentVariable("AK", "5");
+
+            Assert.Equal(toast, RunMarketplaceUpdateTask("<MarketplaceUpdates>" + service + "</MarketplaceUpdates>") != "");
+        }
+
+        // Each file lists S, newer than installed, beside its fault
+        [Theory]
+        [InlineData("<Updates>" + S + "/></Updates>")]
+        [InlineData("<MarketplaceUpdates>" + S + "/><Service Group='G' Version='1.1.0.0'/></MarketplaceUpdates>")]
+        [InlineData("<MarketplaceUpdates>" + S + "/><Service Name='D' Version='1.1.0.0'/></MarketplaceUpdates>")]
+        [InlineData("<MarketplaceUpdates>" + S + "/><Service Name='D' Group='G' Version='1.x'/></MarketplaceUpdates>")]
+        [InlineData("<MarketplaceUpdates>" + S + " MinOS='ten'/></MarketplaceUpdates>")]
+        public void MarketplaceUpdateTaskShowsNoToastForAMalformedFile(string file)
+        {
+            Assert.Equal("", RunMarketplaceUpdateTask(file));
+        }
+
+        // Location was stored as allowed; only DeniedBySystem counts as denied
+        [Theory]
+        [InlineData("DeniedBySystem", "1.0", null, false)]
+        [InlineData("DeniedBySystem", null, "UserEnabled", false)]
+        [InlineData("DeniedByUser", "1.0", "UserEnabled", true)]
+        public void SenseLocationStateTaskShowsNoToastUnlessPassiveSensingIsOn(string access, string service, string passive, bool stored)
+        {
+            File.WriteAllText("LocalSettings.json", "{\"Location\":true}");
+            Environment.SetEnvironmentVariable("LOCATION_ACCESS", access);
+            Environment.SetEnvironmentVariable("SENSE_SERVICE_VERSION", service);
+            Environment.SetEnvironmentVariable("SENSE_PASSIVE", passive);
+
+            Assert.Equal("", Run(new SenseLocationStateTask()));
+            Assert.Equal(stored, Setting("Location"));
+        }
+
         [Fact]
         public void SenseServiceVersionTaskShowsLearnMoreToastOnceAfterVersionChange()
         {
@@ -102,6 +155,21 @@ namespace SenseAppTasks.Tests
 
             Assert.Equal("", Run(new SenseServiceVersionTask()));
             Assert.Equal(0, ApplicationData.Current.LocalSettings.Values.Count);
+        }
+    
+        // An update noticed hoursAgo (none where null): a stale one, the same version, the service not answering
+        [Theory]
+        [InlineData("1.0", 49, "2.0")]
+        [InlineData("2.0", null, "2.0")]
+        [InlineData("1.0", 1, null)]
+        public void SenseServiceVersionTaskLeavesSettingsAsTheyAre(string storedVersion, int? hoursAgo, string service)
+        {
+            string settings = "{\"SenseServiceVersion\":\"" + storedVersion + "\"" + (hoursAgo == null ? "" : ",\"SenseServiceUpdateDate\":\"" + DateTime.Now.AddHours(-hoursAgo.Value).ToFileTime() + "\"") + "}";
+            File.WriteAllText("LocalSettings.json", settings);
+            Environment.SetEnvironmentVariable("SENSE_SERVICE_VERSION", service);
+
+            Assert.Equal("", Run(new SenseServiceVersionTask()));
+            Assert.Equal(settings, File.ReadAllText("LocalSettings.json"));
         }
     }
 }
