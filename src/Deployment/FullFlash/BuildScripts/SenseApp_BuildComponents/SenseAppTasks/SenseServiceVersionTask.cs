@@ -34,10 +34,10 @@ namespace SenseSettingsBackgroundTask
                 {
                     if (settings.Values.ContainsKey(SENSE_SERVICE_UPDATE_DATE))
                     {
-                        string updatedVersion = settings.Values[SENSE_SERVICE_UPDATE_DATE] as string;
+                        string updateDate = settings.Values[SENSE_SERVICE_UPDATE_DATE] as string;
                         try
                         {
-                            DateTime serviceUpdateAppear = DateTime.FromFileTime(Int64.Parse(updatedVersion));
+                            DateTime serviceUpdateAppear = DateTime.FromFileTime(Int64.Parse(updateDate));
                             if (serviceUpdateAppear.AddDays(2) > DateTime.Now)
                             {
                                 settings.Values.Remove(SENSE_SERVICE_UPDATE_DATE);
