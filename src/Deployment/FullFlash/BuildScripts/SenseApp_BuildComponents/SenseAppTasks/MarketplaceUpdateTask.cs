@@ -217,7 +217,7 @@ namespace SenseSettingsBackgroundTask
                         betaString = service.Attribute(ATTRIBUTE_IS_BETA).Value;
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     LogError("ParseAvailableServiceUpdates: Failed to parse configuration");
                     throw new Exception("Failed to parse configuration");
@@ -238,7 +238,7 @@ namespace SenseSettingsBackgroundTask
                 {
                     service_update.ServiceVersion = new System.Version(serviceVersionString);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     LogError("ParseAvailableServiceUpdates: Failed to parse configuration");
                     throw new Exception("Failed to parse configuration");
@@ -293,7 +293,7 @@ namespace SenseSettingsBackgroundTask
                     {
                         currentServiceVersion = new System.Version(currentVersionString);
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         LogError("CheckServiceUpdates: Failed to parse current service version");
                         throw new Exception("Failed to parse current service version");

@@ -61,7 +61,7 @@ namespace SenseSettingsBackgroundTask
                     settings.Values.Add("Location", locationStatus);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -74,7 +74,7 @@ namespace SenseSettingsBackgroundTask
             {
                 ToastUtils.SendToast(null, ToastUtils.GetLocationChangedToastText(),"");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }

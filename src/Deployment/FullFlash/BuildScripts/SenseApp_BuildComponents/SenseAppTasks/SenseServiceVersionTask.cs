@@ -49,7 +49,7 @@ namespace SenseSettingsBackgroundTask
                                 ShowLearnMoreToast();
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                         }
                     }
@@ -73,7 +73,7 @@ namespace SenseSettingsBackgroundTask
             {
                 ToastUtils.SendToast(null, ToastUtils.GetLearnMoreToastText(), "");
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
