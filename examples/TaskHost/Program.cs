@@ -1,4 +1,4 @@
-// The start: does the part of the phone's background-task infrastructure. Creates the task named on the command
+// The task host: does the part of the phone's background-task infrastructure. Creates the task named on the command
 // line from the component, runs it with a BackgroundTaskInstance and waits until the task completes its deferral.
 using System;
 using System.Linq;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SenseAppTasks.Tests
 {
-    // Each test runs a task as the start does, in a new current directory holding the settings and the registry
+    // Each test runs a task as the task host does, in a new current directory holding the settings and the registry
     public sealed class TaskTests : IDisposable
     {
         private const string PLUGINS = "registry/Software/OEM/Nokia/NokiaSvcHost/Plugins/G/";
